@@ -57,7 +57,7 @@ namespace com.lanritro.nirvana.nAdminAPI
 		private StreamReader reader;
 		private StreamWriter writer;
 		private bool authorised;
-		private string mountPath = "";
+		internal string mountPath = "";
 
 		public nRealmNode(nSessionAttributes attr)
 		{
@@ -101,7 +101,7 @@ namespace com.lanritro.nirvana.nAdminAPI
 				}
 				else
 				{
-					parent.nodes.Add(new nLeafNode(this, words[1], mountPath + words[1], words[0] == "channel"));
+					parent.nodes.Add(new nLeafNode(this, words[1], words[0] == "channel"));
 				}
 			}
 		}
@@ -129,14 +129,12 @@ namespace com.lanritro.nirvana.nAdminAPI
 	{
 		private nRealmNode realm;
 		private string path;
-		private string absolutePath;
 		private bool channel;
 
-		internal nLeafNode(nRealmNode p_realm, string p_path, string p_absolutePath, bool p_channel)
+		internal nLeafNode(nRealmNode p_realm, string p_path, bool p_channel)
 		{
 			realm = p_realm;
 			path = p_path;
-			absolutePath = p_absolutePath;
 			channel = p_channel;
 		}
 
@@ -150,7 +148,7 @@ namespace com.lanritro.nirvana.nAdminAPI
 
 		public string getAbsolutePath()
 		{
-			return absolutePath;
+			return realm.mountPath + path;
 		}
 
 		public bool isChannel()
