@@ -40,10 +40,10 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				attr = new nSessionAttributes(realm);
 				node = new nRealmNode(attr);
 
-				// An unauthorised connection returns without close().
 				if (!node.isAuthorised())
 				{
 					Console.WriteLine("User not authorised on this node " + realm);
+					node.close();
 					return;
 				}
 
@@ -74,6 +74,10 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				// The entry is looked up by "name@host" after getOptions has turned "everyone" and
 				// "everywhere" into "*".
 				nChannelACLEntry entry = (nChannelACLEntry) acl.find(name + "@" + host);
+				if (entry == null)
+				{
+					entry = new nChannelACLEntry(name + "@" + host);
+				}
 
 				// Loads the entry's current flags first, so permissions not named on the command
 				// line keep their existing values when written back.

@@ -195,6 +195,11 @@ namespace com.lanritro.nirvana.nAdminAPI
 			permissions = new HashSet<string>(words.Skip(1));
 		}
 
+		// A new entry for a subject, with no permissions.
+		public nChannelACLEntry(string p_subject) : this(new string[] { p_subject })
+		{
+		}
+
 		public override string ToString()
 		{
 			return string.Join(" ", permissions.Prepend(subject));

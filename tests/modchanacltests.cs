@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using com.lanritro.nirvana.client;
 using com.lanritro.nirvana.nAdminAPI;
 using com.lanritro.nirvana.nAdminAPI.apps;
@@ -119,6 +120,7 @@ public class modchanacltests : IDisposable
 		string rname = startRealm("realm test", "admin nobody@*", "channel /orders/eu", "acl bob@host1 read");
 
 		Assert.Contains("User not authorised on this node " + rname, run(rname, "bob", "host1", "/orders/eu", "+write"));
+		Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), connection => connection.RemoteEndPoint.Port == new Uri(rname).Port && connection.State == TcpState.Established);
 		Assert.Equal("read", permissions(rname, "/orders/eu", "bob@host1"));
 	}
 
@@ -142,11 +144,12 @@ public class modchanacltests : IDisposable
 	}
 
 	[Fact]
-	public void aMissingEntryAndAWrongPortPrintTheirErrorAndChangeNothing()
+	public void aMissingEntryIsCreatedAndAWrongPortPrintsItsError()
 	{
 		string rname = startRealm("realm test", "admin *@*", "channel /orders/eu", "acl bob@host1 read");
 
-		Assert.Contains("Object reference not set", run(rname, "carol", "host1", "/orders/eu", "+write"));
+		run(rname, "carol", "host1", "/orders/eu", "+write");
+		Assert.Equal("write", permissions(rname, "/orders/eu", "carol@host1"));
 		Assert.Equal("read", permissions(rname, "/orders/eu", "bob@host1"));
 		Assert.Contains("Connection refused", run("nsp://localhost:1", "bob", "host1", "/orders/eu", "+write"));
 	}
