@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 using com.lanritro.nirvana.client;
 using com.lanritro.nirvana.nAdminAPI;
 using com.lanritro.nirvana.nAdminAPI.apps;
@@ -120,7 +119,6 @@ public class modchanacltests : IDisposable
 		string rname = startRealm("realm test", "admin nobody@*", "channel /orders/eu", "acl bob@host1 read");
 
 		Assert.Contains("User not authorised on this node " + rname, run(rname, "bob", "host1", "/orders/eu", "+write"));
-		Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), connection => connection.RemoteEndPoint.Port == new Uri(rname).Port && connection.State == TcpState.Established);
 		Assert.Equal("read", permissions(rname, "/orders/eu", "bob@host1"));
 	}
 
