@@ -73,7 +73,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 
 				// The entry is looked up by "name@host" after getOptions has turned "everyone" and
 				// "everywhere" into "*".
-				nChannelACLEntry entry = (nChannelACLEntry) acl.find(name + "@" + host);
+				nChannelACLEntry entry = acl.find(name + "@" + host);
 				if (entry == null)
 				{
 					entry = new nChannelACLEntry(name + "@" + host);
@@ -297,7 +297,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				if (channelName.StartsWith("%") && channelName.EndsWith("%"))
 				{
 					channelName = channelName.Substring(1);
-					channelName = channelName.Substring(0, (channelName.Length - 1) - 0);
+					channelName = channelName.Substring(0, channelName.Length - 1);
 					pattern = true;
 				}
 
@@ -306,7 +306,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				// search and wins.
 				if (channelName.EndsWith("%"))
 				{
-					channelName = channelName.Substring(0, (channelName.Length - 1) - 0);
+					channelName = channelName.Substring(0, channelName.Length - 1);
 					factory = true;
 				}
 			}
