@@ -106,11 +106,11 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 			}
 		}
 
-		private void searchNodes(System.Collections.IEnumerator enum1)
+		private void searchNodes(System.Collections.IEnumerator p_nodes)
 		{
-			while (enum1.MoveNext())
+			while (p_nodes.MoveNext())
 			{
-				object obj = enum1.Current;
+				object obj = p_nodes.Current;
 
 				if (obj is nLeafNode)
 				{
