@@ -89,11 +89,9 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 
 				setChanges();
 
-				nChannelACLEntry ace = changeACLEntry(entry);
-
 				// Sends the changed entry to the server; setPermissions changes and returns the
 				// same entry object, so the dump below prints the new values.
-				p_leaf.modACLEntry(ace);
+				p_leaf.modACLEntry(changeACLEntry(entry));
 
 				Console.WriteLine("~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~");
 				Console.WriteLine("New ACL Settings for " + p_leaf.Name + " on realm " + node.Name);
@@ -154,9 +152,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 				}
 				else if (obj is nContainer)
 				{
-					nContainer n = (nContainer) obj;
-
-					searchNodes(n.getNodes());
+					searchNodes(((nContainer) obj).getNodes());
 				}
 			}
 		}
