@@ -120,8 +120,7 @@ namespace com.lanritro.nirvana.nAdminAPI.apps
 					if (pattern)
 					{
 						// Substring match for %name%. The first matching channel in traversal
-						// order is changed and the search stops, so other matching channels are
-						// left as they are.
+						// order is changed and the search of this folder stops.
 						if (node.isChannel() && (fullname.IndexOf(channelName) != -1))
 						{
 							setChannel(node);
